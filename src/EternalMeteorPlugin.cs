@@ -29,7 +29,7 @@ namespace EternalMeteor
     public sealed class EternalMeteorPlugin : BaseUnityPlugin
     {
         /// <summary>
-        /// The GUID also names the Harmony instance, so UnpatchSelf removes only this mod's
+        /// The GUID also names the Harmony instance, so UnpatchAll(Guid) removes only this mod's
         /// patches.
         /// </summary>
         public const string Guid = "com.ixleria.eternalmeteor";
@@ -77,7 +77,7 @@ namespace EternalMeteor
         private void OnDestroy()
         {
             // Null when Awake threw before the patches were applied.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(Guid);
         }
     }
 }

@@ -33,7 +33,7 @@ namespace EternalMeteor.Items
             if (player == null || !InWorld()) return 0;
             // A missing key leaves raw null; Cooldown.Load receives it along with this world's id.
             player.m_customData.TryGetValue(Key(kind), out string raw);
-            string guid = ZNet.m_world.m_uid;
+            long guid = ZNet.m_world.m_uid;
             return Cooldown.Remaining(ZNet.instance.GetTimeSeconds(), Cooldown.Load(raw, guid), Length(kind));
         }
 

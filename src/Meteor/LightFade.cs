@@ -1,4 +1,3 @@
-using EternalMeteor.Console;
 using UnityEngine;
 
 namespace EternalMeteor.Meteor;

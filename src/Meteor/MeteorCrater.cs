@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using EternalMeteor.Console;
 using EternalMeteor.Logic;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
-using EternalMeteor.Console;
 using EternalMeteor.Items;
 using EternalMeteor.Logic;
 using UnityEngine;
