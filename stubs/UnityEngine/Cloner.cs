@@ -181,7 +181,7 @@ namespace UnityEngine
                 return value;
             }
 
-            if (!type.IsSerializable || typeof(Delegate).IsAssignableFrom(type) || type.Namespace?.StartsWith("System") == true)
+            if (!type.IsDefined(typeof(SerializableAttribute), false) || typeof(Delegate).IsAssignableFrom(type) || type.Namespace?.StartsWith("System") == true)
             {
                 return Skip;
             }
