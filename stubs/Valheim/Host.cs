@@ -89,7 +89,10 @@ internal static class ValheimHost
 
     private static T Create<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();
 
-    /// <summary>Leaves the world: the scene goes, and with it every object not kept across scenes.</summary>
+    /// <summary>
+    /// Leaves the world: the scene goes, and with it every object not kept across scenes; then a frame of
+    /// the main menu runs, in which what outlives the world sees it gone.
+    /// </summary>
     internal static void UnloadWorld()
     {
         GameEvents.RaiseWorldUnloaded();
@@ -99,6 +102,7 @@ internal static class ValheimHost
         ZRoutedRpc.Close();
         WorldGenerator.Close();
         ZNet.m_world = null;
+        Engine.Frame(0.02f);
     }
 
     /// <summary>A remote player joins the server; it is ready and standing at refPos.</summary>
