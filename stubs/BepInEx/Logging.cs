@@ -5,12 +5,9 @@ namespace BepInEx.Logging
     /// <summary>How serious a log line is; its name is the level shown in the line.</summary>
     public enum LogLevel
     {
-        Fatal,
         Error,
         Warning,
-        Message,
-        Info,
-        Debug
+        Info
     }
 
     /// <summary>A named source of log lines, each written to standard output when logged.</summary>
@@ -28,17 +25,11 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data) =>
             System.Console.Out.WriteLine("[" + level + ":" + SourceName + "] " + data);
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
-
         public void LogError(object data) => Log(LogLevel.Error, data);
 
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
 
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     /// <summary>Hands out log sources.</summary>

@@ -15,12 +15,7 @@ namespace Jotunn.Managers
     {
         private static LocalizationManager s_instance;
 
-        private readonly List<string> _loadedFiles = new List<string>();
-
         public static LocalizationManager Instance => s_instance ?? (s_instance = new LocalizationManager());
-
-        /// <summary>The translation files read so far, in order.</summary>
-        internal IReadOnlyList<string> LoadedFiles => _loadedFiles;
 
         internal void Init()
         {
@@ -77,8 +72,6 @@ namespace Jotunn.Managers
                         }
                     }
                 }
-
-                _loadedFiles.Add(file);
             }
             catch (System.Exception e) when (e is JsonException || e is IOException || e is System.InvalidOperationException)
             {

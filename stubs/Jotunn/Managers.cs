@@ -189,10 +189,6 @@ namespace Jotunn.Managers
 
         internal IReadOnlyList<CustomItem> Items => _items;
 
-        internal IReadOnlyList<CustomItemConversion> Conversions => _conversions;
-
-        internal IReadOnlyList<CustomStatusEffect> StatusEffects => _effects;
-
         internal void Init()
         {
             GameEvents.DatabaseAwake += OnDatabaseAwake;

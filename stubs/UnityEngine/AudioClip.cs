@@ -55,21 +55,5 @@ namespace UnityEngine
             }
             return true;
         }
-
-        /// <summary>
-        /// Reads interleaved samples from the given sample frame on, wrapping like SetData.
-        /// </summary>
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0 || offsetSamples >= samples)
-            {
-                return false;
-            }
-            for (int i = 0; i < data.Length; i++)
-            {
-                data[i] = _data[(offsetSamples * channels + i) % _data.Length];
-            }
-            return true;
-        }
     }
 }

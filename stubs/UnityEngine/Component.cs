@@ -128,8 +128,6 @@ namespace UnityEngine
 
         public void CancelInvoke() => m_invokes.Clear();
 
-        public bool IsInvoking(string methodName) => m_invokes.Exists(invoke => invoke.Method == methodName);
-
         /// <summary>Runs the routine up to its first yield now, and on from the frames after.</summary>
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -142,7 +140,5 @@ namespace UnityEngine
 
             return coroutine;
         }
-
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
     }
 }

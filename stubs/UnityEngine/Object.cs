@@ -29,8 +29,6 @@ namespace UnityEngine
             set => m_Name = value ?? string.Empty;
         }
 
-        public int GetInstanceID() => _id;
-
         private static bool IsNull(Object obj) => ReferenceEquals(obj, null) || obj.m_destroyed;
 
         public static bool operator ==(Object a, Object b)

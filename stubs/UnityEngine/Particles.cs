@@ -294,8 +294,6 @@ namespace UnityEngine
 
             public MinMaxCurve rateOverDistance { get => _state.rateOverDistance; set => _state.rateOverDistance = value; }
 
-            public int burstCount => _state.bursts.Length;
-
             public void SetBursts(Burst[] bursts) => _state.bursts = (Burst[])bursts.Clone();
         }
 

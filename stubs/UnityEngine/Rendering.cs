@@ -102,11 +102,7 @@ namespace UnityEngine
 
         public void SetColor(string name, Color value) => _values[name] = value;
 
-        public Color GetColor(string name) => _values.TryGetValue(name, out object value) && value is Color color ? color : Color.black;
-
         public void SetTexture(string name, Texture value) => _values[name] = value;
-
-        public Texture GetTexture(string name) => _values.TryGetValue(name, out object value) ? value as Texture : null;
 
         public void SetFloat(string name, float value) => _values[name] = value;
 
@@ -115,8 +111,6 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
 
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public class Renderer : Component

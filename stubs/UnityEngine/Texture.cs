@@ -45,14 +45,6 @@ namespace UnityEngine
             SetImage(width, height, new byte[width * height * 4]);
         }
 
-        /// <summary>
-        /// A copy of the pixels: r, g, b, a bytes, the bottom row first.
-        /// </summary>
-        public byte[] GetRawTextureData()
-        {
-            return (byte[])_pixels.Clone();
-        }
-
         internal void SetImage(int newWidth, int newHeight, byte[] rgba)
         {
             width = newWidth;

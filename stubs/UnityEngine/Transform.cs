@@ -35,10 +35,6 @@ namespace UnityEngine
 
         public Transform root => _parent == null ? this : _parent.root;
 
-        public int childCount => m_children.Count;
-
-        public Transform GetChild(int index) => m_children[index];
-
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 
         public Vector3 localPosition
@@ -103,8 +99,6 @@ namespace UnityEngine
             Vector3 unrotated = Quaternion.Inverse(m_LocalRotation) * (inParent - m_LocalPosition);
             return new Vector3(Divide(unrotated.x, m_LocalScale.x), Divide(unrotated.y, m_LocalScale.y), Divide(unrotated.z, m_LocalScale.z));
         }
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
         private static float Divide(float value, float scale) => scale == 0f ? 0f : value / scale;
 

@@ -12,13 +12,9 @@ public class GameCamera : MonoBehaviour
 
     private static GameCamera s_instance;
 
-    private float _shake;
     private float _peakShake;
 
     public static GameCamera instance => s_instance;
-
-    /// <summary>The shake felt now; it dies down by one unit a second.</summary>
-    internal float ShakeIntensity => _shake;
 
     /// <summary>The strongest shake felt since the camera was made.</summary>
     internal float PeakShake => _peakShake;
@@ -46,13 +42,11 @@ public class GameCamera : MonoBehaviour
         }
 
         float felt = strength * (1f - Mathf.Max(1f, distance) / range);
-        _shake = Mathf.Max(_shake, felt);
         _peakShake = Mathf.Max(_peakShake, felt);
     }
 
     private void LateUpdate()
     {
-        _shake = Mathf.Max(0f, _shake - Time.deltaTime);
         Player player = Player.m_localPlayer;
         if (player == null)
         {

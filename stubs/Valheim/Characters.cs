@@ -189,10 +189,6 @@ public class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
 
-    public ItemDrop.ItemData GetRightItem() => _slots[RightSlot];
-
-    public ItemDrop.ItemData GetLeftItem() => _slots[LeftSlot];
-
     /// <summary>
     /// Puts the item in its slot (weapons, tools and torches in the right hand, bows and shields in the
     /// left; two-handed ones free the other hand), shows it and updates the set effect.
@@ -1048,19 +1044,6 @@ public class HitData
                     }
                 }
             }
-        }
-
-        public DamageModifier GetModifier(DamageType type)
-        {
-            for (int flag = 0; flag < TypeCount; flag++)
-            {
-                if (type == (DamageType)(1 << flag))
-                {
-                    return Typed(flag);
-                }
-            }
-
-            return DamageModifier.Normal;
         }
 
         /// <summary>The modifier of the type with the flag 1 &lt;&lt; type.</summary>

@@ -293,18 +293,6 @@ public class Inventory
 
     public void Changed() => m_onChanged?.Invoke();
 
-    /// <summary>How many items of the name (the shared m_name) the inventory holds.</summary>
-    public int CountItems(string name)
-    {
-        int count = 0;
-        foreach (ItemDrop.ItemData item in m_inventory)
-        {
-            count += item.m_shared.m_name == name ? item.m_stack : 0;
-        }
-
-        return count;
-    }
-
     private static bool SameKind(ItemDrop.ItemData a, ItemDrop.ItemData b)
     {
         return a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality;
@@ -434,9 +422,7 @@ public class CharacterDrop : MonoBehaviour
         public int m_amountMin = 1;
         public int m_amountMax = 1;
         public float m_chance = 1f;
-        public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
-        public bool m_dontScale;
     }
 
     private void Awake()

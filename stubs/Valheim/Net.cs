@@ -172,8 +172,6 @@ public class ZPackage
     public ZDOID ReadZDOID() => new ZDOID(_reader.ReadInt64(), _reader.ReadUInt32());
 
     public byte[] GetArray() => _stream.ToArray();
-
-    public void SetPos(int pos) => _stream.Position = pos;
 }
 
 /// <summary>The sector index of a zone, as ZDOMan files its objects under.</summary>

@@ -67,14 +67,6 @@ public class ZNetView : MonoBehaviour
 
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
 
-    public void ClaimOwnership()
-    {
-        if (IsValid())
-        {
-            m_zdo.SetOwner(ZDOMan.GetSessionID());
-        }
-    }
-
     public void Register(string name, Action<long> f) => _functions[name.GetStableHashCode()] = (sender, package) => f(sender);
 
     public void Register<T>(string name, Action<long, T> f)

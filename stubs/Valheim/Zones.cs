@@ -134,8 +134,6 @@ public class ZoneSystem : MonoBehaviour
 
     public void SetGlobalKey(string name) => _globalKeys.Add(name.ToLowerInvariant());
 
-    public void RemoveGlobalKey(string name) => _globalKeys.Remove(name.ToLowerInvariant());
-
     /// <summary>Raises or lowers the ground round a point, most at the centre and not at all at the rim.</summary>
     internal void ApplyTerrainOp(Vector3 centre, TerrainOp.Settings settings)
     {
