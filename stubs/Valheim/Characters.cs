@@ -163,6 +163,8 @@ public class Character : MonoBehaviour
 
         if (ReferenceEquals(this, Player.m_localPlayer))
         {
+            // What the player sees in place of the game's death screen.
+            MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, "You died");
             return;
         }
 
