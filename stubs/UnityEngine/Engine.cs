@@ -125,7 +125,20 @@ namespace UnityEngine
             }
         }
 
-        internal static void Deactivated(GameObject go)
+        /// <summary>Wakes or disables an object's behaviours when it has come to be active in the hierarchy, or stopped being.</summary>
+        internal static void ActiveChanged(GameObject go, bool wasActive)
+        {
+            if (go.activeInHierarchy && !wasActive)
+            {
+                Activated(go);
+            }
+            else if (wasActive && !go.activeInHierarchy)
+            {
+                Deactivated(go);
+            }
+        }
+
+        private static void Deactivated(GameObject go)
         {
             foreach (MonoBehaviour behaviour in go.GetComponentsInChildren<MonoBehaviour>(true))
             {

@@ -63,14 +63,7 @@ namespace UnityEngine
 
             bool wasActive = activeInHierarchy;
             m_IsActive = value;
-            if (activeInHierarchy && !wasActive)
-            {
-                Engine.Activated(this);
-            }
-            else if (wasActive && !activeInHierarchy)
-            {
-                Engine.Deactivated(this);
-            }
+            Engine.ActiveChanged(this, wasActive);
         }
 
         internal void Attach(Component component)

@@ -127,15 +127,7 @@ namespace UnityEngine
                 m_LocalScale = new Vector3(Divide(worldScale.x, parentScale.x), Divide(worldScale.y, parentScale.y), Divide(worldScale.z, parentScale.z));
             }
 
-            bool isActive = gameObject.activeInHierarchy;
-            if (isActive && !wasActive)
-            {
-                Engine.Activated(gameObject);
-            }
-            else if (wasActive && !isActive)
-            {
-                Engine.Deactivated(gameObject);
-            }
+            Engine.ActiveChanged(gameObject, wasActive);
         }
 
         internal void Adopt(Transform child)
