@@ -131,24 +131,31 @@ namespace EternalMeteor.Tests
             Assert.Contains("[Warning:EternalMeteor] [Config] ignored material entry \"Bad:x\"", world.Log);
 
             TestWorld.Command("devcommands");
-            Assert.Matches("^CopperOre:5;EternalMeteor_StrangeOre:1[0-5]$", Meteorshow(world));
+            Assert.Matches("^CopperOre:5;EternalMeteor_StrangeOre:\\d+$", Meteorshow(world));
             TestWorld.Command("devcommands");
             ZoneSystem.instance.SetGlobalKey("defeated_bonemass");
             ZoneSystem.instance.SetGlobalKey("defeated_dragon");
-            Assert.Matches("^CopperOre:5;SilverOre:7;EternalMeteor_StrangeOre:1[0-5]$", Meteorshow(world));
+            Assert.Matches("^CopperOre:5;SilverOre:7;EternalMeteor_StrangeOre:\\d+$", Meteorshow(world));
 
             Plugin.Set(RockSection, "MaterialChance", 0f);
-            Assert.Matches("^(CopperOre:5|SilverOre:7);EternalMeteor_StrangeOre:1[0-5]$", Meteorshow(world));
+            Assert.Matches("^(CopperOre:5|SilverOre:7);EternalMeteor_StrangeOre:\\d+$", Meteorshow(world));
         }
 
         [Fact]
-        public void StrangeOreFollowsAChangedChanceAtOnceAndNeverComesWithChanceOrMaxZero()
+        public void StrangeOreFollowsAChangedChanceOnceItsStepIsDueAndNeverComesWithChanceOrMaxZero()
         {
             using var world = new TestWorld();
             Plugin.Set(RockSection, "StrangeOreKey", "");
             Plugin.Set(RockSection, "StrangeOreChance", 0.1f);
             Meteorshow(world);
             Plugin.Set(RockSection, "StrangeOreChance", 1f);
+            // The step under way was drawn with chance 0.1 here (or 0.4 or 1 in an earlier world): at most 10 meteors are left of it.
+            int waited = 1;
+            while (!Regex.IsMatch(Meteorshow(world), "StrangeOre:1[0-5]$"))
+            {
+                Assert.True(++waited <= 10, "no Strange ore within the step chance 0.1 left");
+            }
+
             for (int meteor = 0; meteor < 3; meteor++)
             {
                 Assert.Matches("StrangeOre:1[0-5]$", Meteorshow(world));

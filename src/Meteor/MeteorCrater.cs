@@ -107,7 +107,6 @@ internal sealed class MeteorCrater : MonoBehaviour
         // Stage Rock: the crater removes itself only once the burn time has passed.
         if (age > BurnSeconds)
         {
-            Log.Info("Rock", string.Format("crater at ({0:0}, {1:0}, {2:0}) burnt out", transform.position.x, transform.position.y, transform.position.z));
             ZNetScene.instance.Destroy(gameObject);
         }
     }

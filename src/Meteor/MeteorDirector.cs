@@ -33,7 +33,7 @@ internal sealed class MeteorDirector : MonoBehaviour
 
     private readonly System.Random _rng = new System.Random();
 
-    private OreCadence _strangeOre = new OreCadence();
+    private readonly OreCadence _strangeOre = new OreCadence();
 
     private readonly List<MeteorEvent> _falling = new List<MeteorEvent>();
 
@@ -57,11 +57,6 @@ internal sealed class MeteorDirector : MonoBehaviour
         ConfigManager.RandomMeteors.SettingChanged += delegate
         {
             _nextRandom = -1d;
-        };
-        // A changed Strange ore chance starts the cadence over, so its steps follow the new chance.
-        ConfigManager.StrangeOreChance.SettingChanged += delegate
-        {
-            _strangeOre = new OreCadence();
         };
         ConfigManager.MapPins.SettingChanged += delegate(object sender, EventArgs args)
         {
