@@ -1,7 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using UnityEngine;
+using UnityEngine.Audio;
 using Xunit;
 
 namespace EternalMeteor.Tests
@@ -118,6 +121,25 @@ namespace EternalMeteor.Tests
             TestWorld.Run(2f);
             Assert.Equal(body, Objects("EternalMeteor_Body").Single().transform.position);
             Assert.Contains("[hud] A meteor is coming down nearby!", client.Log);
+        }
+
+        [Fact]
+        public void ASoundMadeBeforeTheSceneStillFindsTheEffectsMixerOnceItIsUp()
+        {
+            Type effects = typeof(EternalMeteorPlugin).Assembly.GetType("EternalMeteor.Meteor.MeteorEffects");
+            effects.GetField("s_sfxGroup", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            effects.GetField("s_sfxGroupSearched", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            AudioSource[] donors = VanillaContent.Prefabs.Where(p => p.name.StartsWith("sfx_")).Select(p => p.GetComponent<AudioSource>()).ToArray();
+            AudioMixerGroup sfx = donors[0].outputAudioMixerGroup;
+            Array.ForEach(donors, donor => donor.outputAudioMixerGroup = null);
+            var early = (AudioSource)effects.GetMethod("Source", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new GameObject("early"), null, false });
+            Array.ForEach(donors, donor => donor.outputAudioMixerGroup = sfx);
+            Assert.Equal("Ambient", early.outputAudioMixerGroup.name);
+
+            using var world = new TestWorld();
+            Request(TestWorld.Ground(100f, 0f));
+            TestWorld.Run(1f);
+            Assert.Same(sfx, Objects("EternalMeteor_Body").Single().GetComponent<AudioSource>().outputAudioMixerGroup);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Jotunn.Managers;
 using UnityEngine;
@@ -125,6 +126,30 @@ namespace EternalMeteor.Tests
             Assert.Equal(3, line.positionCount);
             Assert.Equal(Utils.FindChild(player.transform, "RightHandMiddle1").position, line.GetPosition(1));
             Assert.NotNull(player.GetComponentInChildren<Light>());
+        }
+
+        [Fact]
+        public void AModelTakesThePartsFirstDrawnFilterAndHidesTheOtherDrawnOnes()
+        {
+            var part = new GameObject("part");
+            MeshFilter Filter(string name, bool drawn)
+            {
+                var child = new GameObject(name);
+                child.transform.SetParent(part.transform);
+                if (drawn)
+                {
+                    child.AddComponent<MeshRenderer>();
+                }
+
+                return child.AddComponent<MeshFilter>();
+            }
+
+            MeshFilter socket = Filter("socket", false), body = Filter("body", true), trim = Filter("trim", true);
+            var mesh = new Mesh { name = "model" };
+            typeof(EternalMeteorPlugin).Assembly.GetType("EternalMeteor.Items.WeaponModels")
+                .GetMethod("Swap", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { part.transform, mesh, null });
+            Assert.Equal((null, mesh, true, false), (socket.sharedMesh, body.sharedMesh, body.GetComponent<MeshRenderer>().enabled, trim.GetComponent<MeshRenderer>().enabled));
+            UnityEngine.Object.DestroyImmediate(part);
         }
 
         [Fact]

@@ -23,7 +23,7 @@ namespace EternalMeteor.Items
                 return;
             }
 
-            // The first mesh filter under the part takes the model; any further one is hidden.
+            // The first drawn mesh filter under the part takes the model; any further drawn one is hidden.
             MeshFilter parent = null;
             foreach (MeshFilter filter in part.GetComponentsInChildren<MeshFilter>(true))
             {
@@ -33,9 +33,9 @@ namespace EternalMeteor.Items
                     continue;
                 }
 
-                // The first filter found under the part takes the mesh, even if it sits on a
-                // child.
-                if (parent == null)
+                // The first filter found under the part with a renderer takes the mesh, even if it
+                // sits on a child.
+                if (parent == null && filter.GetComponent<MeshRenderer>() != null)
                 {
                     parent = filter;
                     continue;

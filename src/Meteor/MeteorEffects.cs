@@ -686,7 +686,7 @@ namespace EternalMeteor.Meteor
         /// </summary>
         private static AudioMixerGroup SfxGroup()
         {
-            if (s_sfxGroup != null || s_sfxGroupSearched)
+            if (s_sfxGroupSearched)
             {
                 return s_sfxGroup;
             }
